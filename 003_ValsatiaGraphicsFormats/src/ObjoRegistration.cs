@@ -1,4 +1,3 @@
-using Valsatia.RawBitmap;
 using Objo.Runtime.Abstractions;
 
 namespace Valsatia.GraphicsFormats;
@@ -28,7 +27,7 @@ public static class ObjoRegistration
     registrar.RegisterMethod("Valsatia.GraphicsFormats.RawBmpExporter", "SaveToFile", "SaveToFile(Valsatia.RawBitmap,String)", static (invocation) =>
     {
       var instance = (global::Valsatia.GraphicsFormats.RawBmpExporter)invocation.GetInstance(0);
-      instance.SaveToFile((global::Valsatia.RawBitmap.RawBitmap)invocation.GetInstance(1), invocation.GetString(2));
+      instance.SaveToFile((global::Valsatia.RawBitmap)invocation.GetInstance(1), invocation.GetString(2));
       // The method returns nothing, so an explicit empty result is set for the host.
       invocation.SetNothingResult();
     });
@@ -36,7 +35,7 @@ public static class ObjoRegistration
     {
       var instance = (global::Valsatia.GraphicsFormats.RawBmpExporter)invocation.GetInstance(0);
       // The byte array returned by the exporter is handed back to the script as a buffer result.
-      invocation.SetBufferResult(instance.SaveToMemoryBlock((global::Valsatia.RawBitmap.RawBitmap)invocation.GetInstance(1)));
+      invocation.SetBufferResult(instance.SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
     });
     // The true flag registers the getter as shared, so no instance is read from the invocation.
     registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawBmpExporter", "Information", "Information", true, static (invocation) =>

@@ -1,5 +1,4 @@
 using System;
-using Valsatia.RawBitmap;
 using System.IO;
 using System.Runtime.InteropServices;
 using Objo.Runtime.Abstractions;
@@ -27,7 +26,7 @@ public class RawBmpExporter : IDisposable
 	{
 		// The native exporter is created with the bitmap module's handshake; a zero handle means
 		// creation failed and no object is built.
-		IntPtr handle = RawBmp_CreateExporter(RawBitmap.RawBitmap.GetModuleHandshake());
+		IntPtr handle = RawBmp_CreateExporter(RawBitmap.GetModuleHandshake());
 		if (handle == IntPtr.Zero)
 			throw new Exception("Failed to create RawBmpExporter");
 		instance = handle;
@@ -65,7 +64,7 @@ public class RawBmpExporter : IDisposable
 		new string[] { "bmp", "dib" }
 	);
 
-	public void SaveToFile(RawBitmap.RawBitmap image, string filePath)
+	public void SaveToFile(RawBitmap image, string filePath)
 	{
 		if (image == null)
 			throw new Exception("Image may not be nothing");
@@ -89,7 +88,7 @@ public class RawBmpExporter : IDisposable
 		}
 	}
 
-	public byte[] SaveToMemoryBlock(RawBitmap.RawBitmap image)
+	public byte[] SaveToMemoryBlock(RawBitmap image)
 	{
 		if (image == null)
 			throw new Exception("Image may not be nothing");

@@ -1,5 +1,4 @@
 using System;
-using Valsatia.RawBitmap;
 using System.IO;
 using System.Runtime.InteropServices;
 using Objo.Runtime.Abstractions;
@@ -27,7 +26,7 @@ public class RawBmpImporter : IDisposable
 	{
 		// The native importer is created with the bitmap module's handshake; a zero handle means
 		// creation failed and no object is built.
-		IntPtr handle = RawBmp_CreateImporter(RawBitmap.RawBitmap.GetModuleHandshake());
+		IntPtr handle = RawBmp_CreateImporter(RawBitmap.GetModuleHandshake());
 		if (handle == IntPtr.Zero)
 			throw new Exception("Failed to create RawBmpImporter");
 		instance = handle;
@@ -65,7 +64,7 @@ public class RawBmpImporter : IDisposable
 		new string[] { "bmp", "dib" }
 	);
 
-	public RawBitmap.RawBitmap OpenFromFile(string filePath)
+	public RawBitmap OpenFromFile(string filePath)
 	{
 		if (string.IsNullOrEmpty(filePath))
 			throw new Exception("File path may not be empty");
@@ -100,10 +99,10 @@ public class RawBmpImporter : IDisposable
 		});
 
 		// The native image pointer is wrapped as a RawBitmap for the caller.
-		return RawBitmap.RawBitmap.FromIntPtr(rawpixelImagePtr);
+		return RawBitmap.FromIntPtr(rawpixelImagePtr);
 	}
 
-	public unsafe RawBitmap.RawBitmap OpenFromMemoryBlock(byte[] data)
+	public unsafe RawBitmap OpenFromMemoryBlock(byte[] data)
 	{
 		// Null and zero-length input are both rejected before anything is pinned.
 		if ((data == null) || (data.Length == 0))
@@ -125,6 +124,6 @@ public class RawBmpImporter : IDisposable
 		if (rawpixelImagePtr == IntPtr.Zero)
 			throw new Exception("Failed to open from byte array");
 
-		return RawBitmap.RawBitmap.FromIntPtr(rawpixelImagePtr);
+		return RawBitmap.FromIntPtr(rawpixelImagePtr);
 	}
 }
