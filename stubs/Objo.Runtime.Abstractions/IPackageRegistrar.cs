@@ -15,7 +15,7 @@ public interface IPackageRegistrar
 /// <summary>One call from a script: its arguments (index 0 the receiver of an instance member) and its result.</summary>
 public interface IPluginInvocation
 {
-    object? GetInstance(int index);
+    object GetInstance(int index);
     long GetInteger(int index);
     double GetDouble(int index);
     bool GetBoolean(int index);

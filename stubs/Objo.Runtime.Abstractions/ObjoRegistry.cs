@@ -93,7 +93,7 @@ public sealed class ObjoRegistry : IPackageRegistrar
     {
         public object? Result { get; private set; }
 
-        public object? GetInstance(int index) => args[index];
+        public object GetInstance(int index) => args[index]!;
         public long GetInteger(int index) => System.Convert.ToInt64(args[index]);
         public double GetDouble(int index) => System.Convert.ToDouble(args[index]);
         public bool GetBoolean(int index) => (bool)args[index]!;
