@@ -286,6 +286,8 @@ static char *copyString(const char *text)
 
 void RawBitmap_ClearICCProfile(RawBitmap *bitmap)
 {
+    if (!bitmap)
+        return;
     free(bitmap->iccName);
     free(bitmap->iccData);
     bitmap->iccName = NULL;
@@ -313,20 +315,20 @@ static void copyProfile(RawBitmap *target, const RawBitmap *source)
 
 void RawBitmap_CopyICCColorProfileFrom(RawBitmap *bitmap, RawBitmap *source)
 {
-    if (source)
-        copyProfile(bitmap, source);
-    else
+    if (!source)
         RawBitmap_ClearICCProfile(bitmap);
+    else if (bitmap && source != bitmap)
+        copyProfile(bitmap, source);
 }
 
-uint8_t RawBitmap_HasICCProfile(RawBitmap *bitmap) { return bitmap->iccData != NULL; }
+uint8_t RawBitmap_HasICCProfile(RawBitmap *bitmap) { return bitmap && bitmap->iccData != NULL; }
 
-char *RawBitmap_ICCProfileName(RawBitmap *bitmap) { return copyString(bitmap->iccName); }
+char *RawBitmap_ICCProfileName(RawBitmap *bitmap) { return bitmap ? copyString(bitmap->iccName) : NULL; }
 
 uint8_t *RawBitmap_ICCProfileData(RawBitmap *bitmap, int32_t *size)
 {
-    *size = bitmap->iccSize;
-    return bitmap->iccData;
+    *size = bitmap ? bitmap->iccSize : 0;
+    return bitmap ? bitmap->iccData : NULL;
 }
 
 /* Premultiplied alpha */
@@ -334,6 +336,8 @@ uint8_t *RawBitmap_ICCProfileData(RawBitmap *bitmap, int32_t *size)
 void RawBitmap_Unpremultiply(RawBitmap *bitmap)
 {
     RawColour colour;
+    if (!bitmap)
+        return;
     if (RawBitmap_HasAlphaChannel(bitmap))
         for (int64_t y = 0; y < bitmap->height; y++)
             for (int64_t x = 0; x < bitmap->width; x++) {
