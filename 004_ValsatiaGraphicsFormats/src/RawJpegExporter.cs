@@ -175,15 +175,11 @@ public class RawJpegExporter : IDisposable
                 {
                     nint spPtr = RawJpegImporter.RawJpeg_GetSpecialError(instance);
                     string spMsg = RawBitmapUtilities.IntPtrToStringUTF8(spPtr);
-                    // The special error text is a native buffer owned by the caller and is freed
-                    // once copied into a managed string.
-                    RawBitmapUtilities.RawBitmap_FreeBuffer(spPtr);
 
                     throw new Exception("Special error: " + spMsg);
                 }
                 else
                 {
-                    // The description string is not freed here, unlike the special error buffer.
                     nint descPtr = RawJpegImporter.RawJpeg_GetErrorDescription(error);
                     string desc = RawBitmapUtilities.IntPtrToStringUTF8(descPtr);
 
@@ -221,7 +217,6 @@ public class RawJpegExporter : IDisposable
             {
                 nint spPtr = RawJpegImporter.RawJpeg_GetSpecialError(instance);
                 string spMsg = RawBitmapUtilities.IntPtrToStringUTF8(spPtr);
-                RawBitmapUtilities.RawBitmap_FreeBuffer(spPtr);
 
                 throw new Exception("Special error: " + spMsg);
             }

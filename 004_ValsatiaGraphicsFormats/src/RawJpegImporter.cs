@@ -123,7 +123,6 @@ public class RawJpegImporter : IDisposable
                 {
                     nint spPtr = RawJpeg_GetSpecialError(instance);
                     string spMsg = RawBitmapUtilities.IntPtrToStringUTF8(spPtr);
-                    RawBitmapUtilities.RawBitmap_FreeBuffer(spPtr);
 
                     // Importer special errors are thrown with the bare message, while the exporter
                     // adds a "Special error: " prefix.
@@ -178,7 +177,6 @@ public class RawJpegImporter : IDisposable
             {
                 nint spPtr = RawJpeg_GetSpecialError(instance);
                 string spMsg = RawBitmapUtilities.IntPtrToStringUTF8(spPtr);
-                RawBitmapUtilities.RawBitmap_FreeBuffer(spPtr);
 
                 throw new Exception(spMsg);
             }
