@@ -39,10 +39,10 @@ namespace Valsatia.GraphicsFormats
         internal static extern void IcoExporter_AddBitmap(IntPtr instance, IntPtr image, byte wantPNG);
 
         [DllImport("libRawPng", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern void IcoExporter_SaveBitmapsToFile(IntPtr instance, IntPtr filePath, int error);
+        internal static extern void IcoExporter_SaveBitmapsToFile(IntPtr instance, IntPtr filePath, ref int error);
 
         [DllImport("libRawPng", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern void IcoExporter_SaveToFile(IntPtr instance, IntPtr image, IntPtr filePath, int error);
+        internal static extern void IcoExporter_SaveToFile(IntPtr instance, IntPtr image, IntPtr filePath, ref int error);
 
         [DllImport("libRawPng", CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr IcoExporter_SaveBitmapsToBytes(IntPtr instance, ref int size, ref int error);
@@ -168,7 +168,7 @@ namespace Valsatia.GraphicsFormats
             // there reaches the caller.
             RawBitmapUtilities.StringToUtf8IntPtr(filePath, (filePathPtr) =>
             {
-                IcoExporter_SaveBitmapsToFile(instancePtr, filePathPtr, error);
+                IcoExporter_SaveBitmapsToFile(instancePtr, filePathPtr, ref error);
                 if (error != 0)
                 {
                     throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawPng_GetErrorDescription(error)));
@@ -195,7 +195,7 @@ namespace Valsatia.GraphicsFormats
             var instancePtr = this.instance;
             RawBitmapUtilities.StringToUtf8IntPtr(filePath, (filePathPtr) =>
             {
-                IcoExporter_SaveToFile(instancePtr, image.DataPtr, filePathPtr, error);
+                IcoExporter_SaveToFile(instancePtr, image.DataPtr, filePathPtr, ref error);
                 if (error != 0)
                 {
                     throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawPng_GetErrorDescription(error)));
