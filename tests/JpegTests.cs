@@ -7,7 +7,7 @@ public class JpegTests
     private const string Exporter = "Valsatia.GraphicsFormats.RawJpegExporter";
     private const string Importer = "Valsatia.GraphicsFormats.RawJpegImporter";
 
-    // Pixels are written and read as bytes: the registry's Pixel members need libRawBitmap's drawing code.
+    // Pixels are written and read as the stored bytes, so that CMYK ink amounts are checked as they are.
     private static object Bitmap(long width, long height, BitmapFormats format, Func<long, long, byte[]> pixel)
     {
         var bitmap = Host.New("Valsatia.RawBitmap", "Constructor(Integer,Integer,Integer)", width, height, 3L);
