@@ -231,14 +231,7 @@ void WebPExporter_SaveToFile(WebPExporter *instance, RawBitmap *image, const cha
     uint8_t *data = encode(instance, image, &length, error);
     if (!data)
         return;
-    FILE *file = fopen(filePath, "wb");
-    int written = file && fwrite(data, 1, length, file) == length;
-    if (file && fclose(file) != 0)
-        written = 0;
-    if (!written) {
+    if (!RawBitmap_WriteFile(filePath, data, length))
         *error = WEBP_ERROR_WRITE;
-        if (file)
-            remove(filePath);
-    }
     free(data);
 }

@@ -3,6 +3,7 @@
 #include "rawbitmap.h"
 
 #include <math.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -373,4 +374,38 @@ uint8_t *RawBitmap_GetPremultipliedBytes(RawBitmap *bitmap, uint8_t *needsDispos
         }
     *needsDispose = 1;
     return bytes;
+}
+
+/* Helpers of the codec libraries */
+
+void RawBitmap_AppendToBuffer(void *context, void *data, int size)
+{
+    RawBuffer *buffer = context;
+    if (buffer->failed)
+        return;
+    if (buffer->size + (size_t)size > buffer->capacity) {
+        size_t capacity = (buffer->size + (size_t)size) * 2;
+        uint8_t *grown = realloc(buffer->data, capacity);
+        if (!grown) {
+            buffer->failed = 1;
+            return;
+        }
+        buffer->data = grown;
+        buffer->capacity = capacity;
+    }
+    memcpy(buffer->data + buffer->size, data, (size_t)size);
+    buffer->size += (size_t)size;
+}
+
+int RawBitmap_WriteFile(const char *path, const uint8_t *data, size_t size)
+{
+    FILE *file = fopen(path, "wb");
+    if (!file)
+        return 0;
+    int written = fwrite(data, 1, size, file) == size;
+    if (fclose(file) != 0 || !written) {
+        remove(path);
+        return 0;
+    }
+    return 1;
 }

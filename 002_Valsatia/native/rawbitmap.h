@@ -65,4 +65,15 @@ void RawBitmap_ReadColour(const RawBitmap *bitmap, int64_t x, int64_t y, RawColo
 void RawBitmap_WriteColour(RawBitmap *bitmap, int64_t x, int64_t y, const RawColour *colour);
 void RawBitmap_ToSpace(RawColour *colour, int space);
 
+/* A growing malloc'ed buffer; RawBitmap_AppendToBuffer is stb_image_write's write callback. */
+typedef struct RawBuffer {
+    uint8_t *data;
+    size_t size, capacity;
+    int failed;
+} RawBuffer;
+
+void RawBitmap_AppendToBuffer(void *buffer, void *data, int size);
+/* Writes all of data to a new file at path; 0, and no file left behind, when that fails. */
+int RawBitmap_WriteFile(const char *path, const uint8_t *data, size_t size);
+
 #endif

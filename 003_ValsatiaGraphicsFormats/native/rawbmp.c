@@ -107,31 +107,6 @@ RawBitmap *BMPImporter_OpenFromBytes(void *instance, const uint8_t *data, int32_
 
 /* Export */
 
-typedef struct Buffer {
-    uint8_t *data;
-    size_t size, capacity;
-    int failed;
-} Buffer;
-
-static void appendBytes(void *context, void *data, int size)
-{
-    Buffer *buffer = context;
-    if (buffer->failed)
-        return;
-    if (buffer->size + (size_t)size > buffer->capacity) {
-        size_t capacity = (buffer->size + (size_t)size) * 2;
-        uint8_t *grown = realloc(buffer->data, capacity);
-        if (!grown) {
-            buffer->failed = 1;
-            return;
-        }
-        buffer->data = grown;
-        buffer->capacity = capacity;
-    }
-    memcpy(buffer->data + buffer->size, data, (size_t)size);
-    buffer->size += (size_t)size;
-}
-
 /* Encodes as 32-bit BMP with alpha (stb writes a V4 header with an alpha mask for 4 components)
  * when the bitmap has alpha, else as 24-bit; returns a malloc'ed buffer. */
 static uint8_t *encode(RawBitmap *image, int32_t *size, int32_t *error)
@@ -147,8 +122,8 @@ static uint8_t *encode(RawBitmap *image, int32_t *size, int32_t *error)
         }
         image = converted;
     }
-    Buffer buffer = {0};
-    int written = stbi_write_bmp_to_func(appendBytes, &buffer, (int)image->width, (int)image->height, channels, image->pixels);
+    RawBuffer buffer = {0};
+    int written = stbi_write_bmp_to_func(RawBitmap_AppendToBuffer, &buffer, (int)image->width, (int)image->height, channels, image->pixels);
     RawBitmap_UnRefObject(converted);
     if (!written || buffer.failed) {
         free(buffer.data);
@@ -170,15 +145,7 @@ void BMPExporter_SaveToFile(void *instance, RawBitmap *image, const char *filePa
     uint8_t *bytes = encode(image, &size, error);
     if (!bytes)
         return;
-    FILE *file = fopen(filePath, "wb");
-    if (!file) {
+    if (!RawBitmap_WriteFile(filePath, bytes, (size_t)size))
         *error = BMP_ERR_WRITE;
-    } else {
-        int complete = fwrite(bytes, 1, (size_t)size, file) == (size_t)size;
-        if (fclose(file) != 0 || !complete) {
-            remove(filePath);
-            *error = BMP_ERR_WRITE;
-        }
-    }
     free(bytes);
 }

@@ -280,14 +280,7 @@ void JpegExporter_SaveToFile(JpegExporter *exporter, RawBitmap *image, const cha
     uint8_t *data = writeJpeg(exporter, image, &size, error);
     if (!data)
         return;
-    FILE *file = fopen(path, "wb");
-    int written = file && fwrite(data, 1, size, file) == size;
-    if (file && fclose(file) != 0)
-        written = 0;
-    if (!written) {
-        if (file)
-            remove(path);
+    if (!RawBitmap_WriteFile(path, data, size))
         *error = RJ_WRITE;
-    }
     free(data);
 }

@@ -181,8 +181,8 @@ void IcoExporter_SaveBitmapsToFile(IcoExporter *exporter, const char *path, int3
 {
     size_t size;
     uint8_t *ico = encodeIco(exporter->entries, exporter->count, exporter->gamma, &size, error);
-    if (ico)
-        pngWriteFile(path, ico, size, error);
+    if (ico && !RawBitmap_WriteFile(path, ico, size))
+        *error = PNG_ERR_WRITE;
     free(ico);
 }
 
@@ -198,8 +198,8 @@ void IcoExporter_SaveToFile(IcoExporter *exporter, RawBitmap *image, const char 
 {
     size_t size;
     uint8_t *ico = encodeSingle(exporter, image, &size, error);
-    if (ico)
-        pngWriteFile(path, ico, size, error);
+    if (ico && !RawBitmap_WriteFile(path, ico, size))
+        *error = PNG_ERR_WRITE;
     free(ico);
 }
 

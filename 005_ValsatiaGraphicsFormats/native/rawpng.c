@@ -249,20 +249,6 @@ uint8_t *pngReadFile(const char *path, size_t *size, int32_t *error)
     return data;
 }
 
-void pngWriteFile(const char *path, const uint8_t *data, size_t size, int32_t *error)
-{
-    FILE *file = fopen(path, "wb");
-    if (!file) {
-        *error = PNG_ERR_WRITE;
-        return;
-    }
-    int failed = fwrite(data, 1, size, file) != size;
-    if (fclose(file) != 0 || failed) {
-        remove(path);
-        *error = PNG_ERR_WRITE;
-    }
-}
-
 char *RawPng_GetErrorDescription(int32_t errorNumber)
 {
     char text[300];
@@ -451,7 +437,7 @@ void PngExporter_SaveToFile(PngExporter *exporter, RawBitmap *image, const char 
 {
     size_t size;
     uint8_t *data = pngEncode(image, &exporter->options, &size, error);
-    if (data)
-        pngWriteFile(path, data, size, error);
+    if (data && !RawBitmap_WriteFile(path, data, size))
+        *error = PNG_ERR_WRITE;
     free(data);
 }

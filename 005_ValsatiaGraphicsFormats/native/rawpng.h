@@ -30,7 +30,5 @@ RawBitmap *pngDecode(const uint8_t *data, size_t size, double gamma, int force8,
 uint8_t *pngEncode(RawBitmap *bitmap, const PngWriteOptions *options, size_t *size, int32_t *error);
 
 uint8_t *pngReadFile(const char *path, size_t *size, int32_t *error);
-/* Writes the whole buffer or sets *error and leaves no file. */
-void pngWriteFile(const char *path, const uint8_t *data, size_t size, int32_t *error);
 
 #endif

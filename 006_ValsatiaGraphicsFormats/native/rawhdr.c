@@ -176,32 +176,6 @@ HdrExporter *RawHdr_CreateExporter(void *handshake)
 double HDRExporter_Gamma(HdrExporter *exporter) { return exporter->gamma; }
 void HDRExporter_SetGamma(HdrExporter *exporter, double value) { exporter->gamma = value; }
 
-/* A growing malloc'ed buffer that stb_image_write appends to. */
-typedef struct Output {
-    uint8_t *data;
-    size_t size, capacity;
-    int failed;
-} Output;
-
-static void appendOutput(void *context, void *data, int size)
-{
-    Output *output = context;
-    if (output->failed)
-        return;
-    if (output->size + (size_t)size > output->capacity) {
-        size_t capacity = (output->size + (size_t)size) * 2;
-        uint8_t *grown = realloc(output->data, capacity);
-        if (!grown) {
-            output->failed = 1;
-            return;
-        }
-        output->data = grown;
-        output->capacity = capacity;
-    }
-    memcpy(output->data + output->size, data, (size_t)size);
-    output->size += (size_t)size;
-}
-
 /* Encodes the bitmap as RGB floats: float pixels as they are, integer samples made linear
  * (sample to the power gamma), grey repeated, alpha dropped. */
 static uint8_t *encode(HdrExporter *exporter, RawBitmap *bitmap, size_t *size, int32_t *error)
@@ -220,8 +194,8 @@ static uint8_t *encode(HdrExporter *exporter, RawBitmap *bitmap, size_t *size, i
             for (int i = 0; i < 3; i++)
                 *p++ = (float)(bitmap->format == RB_RGBf ? colour.c[i] : pow(colour.c[i], exporter->gamma));
         }
-    Output output = {0};
-    int written = stbi_write_hdr_to_func(appendOutput, &output, (int)bitmap->width, (int)bitmap->height, 3, linear);
+    RawBuffer output = {0};
+    int written = stbi_write_hdr_to_func(RawBitmap_AppendToBuffer, &output, (int)bitmap->width, (int)bitmap->height, 3, linear);
     free(linear);
     if (!written || output.failed) {
         free(output.data);
