@@ -51,6 +51,8 @@ public class RawBitmapTests
         var cmyk = Convert(Bitmap(2, 2, 4), BitmapFormats.CMYK)!;
         Set(cmyk, 1, 1, Red);
         Assert.Equal(Red, Host.Pixel(cmyk, 1, 1));
+        Set(cmyk, 0, 1, new(77, 200, 120, 40));
+        Assert.Equal(new ObjoColour(255, 200, 120, 40), Host.Pixel(cmyk, 0, 1));
 
         var rgba = Bitmap(2, 2, 4);
         Set(rgba, 1, 0, new(40, 10, 20, 30));
@@ -137,6 +139,11 @@ public class RawBitmapTests
     {
         Assert.Equal(new byte[] { 0, 10 }, ToPicture(Host.Pattern(2, 1, BitmapFormats.g)));
         Assert.Equal(new byte[] { 0, 0, 0, 30, 0, 10 }, ToPicture(Host.Pattern(2, 1, BitmapFormats.RRGGBB)));
+        var padded = Host.New("Valsatia.RawBitmap", "Constructor(Integer,Integer,Integer,Integer)", 3L, 2L, 3L, 10L);
+        Set(padded, 0, 0, new(255, 11, 12, 13));
+        Set(padded, 0, 1, new(255, 1, 2, 3));
+        Set(padded, 2, 1, new(255, 4, 5, 6));
+        Assert.Equal(new byte[] { 11, 12, 13, 0, 0, 0, 0, 0, 0, 1, 2, 3, 0, 0, 0, 4, 5, 6 }, ToPicture(padded));
         var rgba = Bitmap(2, 1, 4);
         Set(rgba, 0, 0, new(51, 255, 0, 255));
         Assert.Equal(new byte[] { 51, 0, 51, 51, 0, 0, 0, 0 }, ToPicture(rgba));

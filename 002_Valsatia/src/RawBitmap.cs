@@ -457,9 +457,8 @@ public class RawBitmap : IDisposable
 	{
 		double r = 0, g = 0, b = 0, a = 0;
 		RawBitmap_GetPixel(instance, x, y, ref r, ref g, ref b, ref a);
-		// Converting back truncates instead of rounding, so 0.999 becomes 254; ObjoColour takes
-		// alpha first, then red, green, blue.
-		return new ObjoColour((byte)(a * 255), (byte)(r * 255), (byte)(g * 255), (byte)(b * 255));
+		// Converting back rounds to the nearest byte; ObjoColour takes alpha first, then red, green, blue.
+		return new ObjoColour((byte)Math.Round(a * 255), (byte)Math.Round(r * 255), (byte)Math.Round(g * 255), (byte)Math.Round(b * 255));
 	}
 
 	[ObjoAssigns]

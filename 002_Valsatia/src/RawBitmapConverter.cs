@@ -28,17 +28,20 @@ namespace Valsatia {
             }
 
             if (image.BitmapFormat == BitmapFormats.g) {
-                // Sizes the copy as Width * Height bytes, one byte per grey pixel. A 10x4 image
-                // copies 40 bytes. Row padding is not accounted for.
+                // One byte per grey pixel; each row is copied from RowBytes * y, skipping row padding.
                 byte[] grey = new byte[image.Width * image.Height];
-                Marshal.Copy(image.ImageBytes, grey, 0, grey.Length);
+                for (long y = 0; y < image.Height; y++) {
+                    Marshal.Copy(image.ImageBytes + (nint)(y * image.RowBytes), grey, (int)(y * image.Width), (int)image.Width);
+                }
 
                 return ObjoPictureFrame.FromGrey((int)image.Width, (int)image.Height, grey);
             }
 
             if (image.BitmapFormat == BitmapFormats.RGB) {
                 byte[] rgb = new byte[image.Width * image.Height * 3];
-                Marshal.Copy(image.ImageBytes, rgb, 0, rgb.Length);
+                for (long y = 0; y < image.Height; y++) {
+                    Marshal.Copy(image.ImageBytes + (nint)(y * image.RowBytes), rgb, (int)(y * image.Width * 3), (int)image.Width * 3);
+                }
 
                 return ObjoPictureFrame.FromRgb((int)image.Width, (int)image.Height, rgb);
             }
