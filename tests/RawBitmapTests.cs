@@ -144,6 +144,9 @@ public class RawBitmapTests
         Set(padded, 0, 1, new(255, 1, 2, 3));
         Set(padded, 2, 1, new(255, 4, 5, 6));
         Assert.Equal(new byte[] { 11, 12, 13, 0, 0, 0, 0, 0, 0, 1, 2, 3, 0, 0, 0, 4, 5, 6 }, ToPicture(padded));
+        var paddedGrey = Host.New("Valsatia.RawBitmap", "Constructor(Integer,Integer,Integer,Integer)", 2L, 2L, 1L, 3L);
+        Set(paddedGrey, 0, 1, new(255, 9, 9, 9));
+        Assert.Equal(new byte[] { 0, 0, 9, 0 }, ToPicture(paddedGrey));
         var rgba = Bitmap(2, 1, 4);
         Set(rgba, 0, 0, new(51, 255, 0, 255));
         Assert.Equal(new byte[] { 51, 0, 51, 51, 0, 0, 0, 0 }, ToPicture(rgba));

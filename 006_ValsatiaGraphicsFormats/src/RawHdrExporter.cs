@@ -19,7 +19,7 @@ public class RawHdrExporter : IDisposable
     internal static extern IntPtr RawHdr_CreateExporter(IntPtr handshake);
     
     [DllImport("libRawHdr", CallingConvention =CallingConvention.Cdecl)]
-    internal static extern void HDRExporter_SaveToFile(IntPtr exporter, IntPtr imageData, string filePath, ref int error);
+    internal static extern void HDRExporter_SaveToFile(IntPtr exporter, IntPtr imageData, [MarshalAs(UnmanagedType.LPUTF8Str)] string filePath, ref int error);
     
     [DllImport("libRawHdr", CallingConvention =CallingConvention.Cdecl)]
     internal static extern IntPtr RawHdr_GetErrorDescription(int error);
