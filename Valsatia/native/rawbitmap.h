@@ -14,7 +14,7 @@ enum {
     RB_RGBf = 30
 };
 
-/* ColorSpaces, numbered as in RawBitmapEnums.additional.cs. */
+/* ColorSpaces, numbered as in ColorSpaces.cs. */
 enum { RB_SPACE_GRAY = 0, RB_SPACE_RGB = 1, RB_SPACE_CMYK = 2, RB_SPACE_UNKNOWN = 30 };
 
 /* Every object handed to C# begins with this: RawBitmap_UnRefObject drops one reference and
