@@ -58,7 +58,7 @@ public static class ObjoRegistration
         // These integer values must equal the ordinals of HdrImportFormats (RGB 0, RRGGBB 1, RGBf
         // 2). The host passes them back as integers that are cast straight to the enum and on to
         // native code. The listing order here does not matter.
-        registrar.ExportEnum("Valsatia.GraphicsFormats.HdrImportFormats", "Enum representing choices for how to import HDR images.", (global::System.Collections.Generic.IReadOnlyList<global::Objo.Runtime.Abstractions.ObjoEnumValue>)new global::Objo.Runtime.Abstractions.ObjoEnumValue[3]
+        registrar.ExportEnum("Valsatia.GraphicsFormats.HdrImportFormats", "Enum representing choices for how to import HDR images.", new global::Objo.Runtime.Abstractions.ObjoEnumValue[3]
         {
             new global::Objo.Runtime.Abstractions.ObjoEnumValue("RGB", 0L, "The HDR image is returned as 8 bits per channel RGB format."),
             new global::Objo.Runtime.Abstractions.ObjoEnumValue("RGBf", 2L, "The HDR image is returned as RGB float format."),

@@ -97,7 +97,7 @@ public static class ObjoRegistration
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromFile", "OpenFromFile(String,Integer)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawIcoImporter p = (RawIcoImporter)(object)invocation.GetInstance(0);
+			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
 			// The host integer goes through a checked cast, so a directory index outside the Int32
 			// range throws OverflowException instead of silently wrapping to some other index.
 			invocation.SetInstanceResult(p.OpenFromFile(invocation.GetString(1), checked((int)invocation.GetInteger(2))));
@@ -109,14 +109,14 @@ public static class ObjoRegistration
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromFile", "OpenFromFile(String)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawIcoImporter p = (RawIcoImporter)(object)invocation.GetInstance(0);
+			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
 			invocation.SetInstanceResult(p.OpenFromFile(invocation.GetString(1)));
 			}
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawIcoImporter p = (RawIcoImporter)(object)invocation.GetInstance(0);
+			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
 			invocation.SetInstanceResult(p.OpenFromMemoryBlock(invocation.GetBuffer(1)));
 			}
 		});
@@ -126,7 +126,7 @@ public static class ObjoRegistration
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock,Integer)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawIcoImporter p = (RawIcoImporter)(object)invocation.GetInstance(0);
+			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
 			// This index is narrowed with the same checked cast as in OpenFromFile, so an
 			// out-of-range value fails here rather than inside the importer.
 			invocation.SetInstanceResult(p.OpenFromMemoryBlock(invocation.GetBuffer(1), checked((int)invocation.GetInteger(2))));
@@ -297,14 +297,14 @@ public static class ObjoRegistration
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngImporter", "OpenFromFile", "OpenFromFile(String)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawPngImporter p = (RawPngImporter)(object)invocation.GetInstance(0);
+			RawPngImporter p = (RawPngImporter)invocation.GetInstance(0);
 			invocation.SetInstanceResult(p.OpenFromFile(invocation.GetString(1)));
 			}
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawPngImporter p = (RawPngImporter)(object)invocation.GetInstance(0);
+			RawPngImporter p = (RawPngImporter)invocation.GetInstance(0);
 			invocation.SetInstanceResult(p.OpenFromMemoryBlock(invocation.GetBuffer(1)));
 			}
 		});
@@ -313,7 +313,7 @@ public static class ObjoRegistration
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngImporter", "ReadHeader", "ReadHeader(String)", delegate (IPluginInvocation invocation)
 		{
 			{
-			RawPngImporter p = (RawPngImporter)(object)invocation.GetInstance(0);
+			RawPngImporter p = (RawPngImporter)invocation.GetInstance(0);
 			invocation.SetInstanceResult(p.ReadHeader(invocation.GetString(1)));
 			}
 		});

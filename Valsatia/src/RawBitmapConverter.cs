@@ -105,13 +105,13 @@ namespace Valsatia {
 
             // Gray and Rgb map directly. Every other channel layout is treated as RGBA.
             if (channels == ObjoPixelChannels.Gray) {
-                rawBitmap = new RawBitmap((long)image.Image.Descriptor.Width, (long)image.Image.Descriptor.Height, (long)stride, BitmapFormats.g);
+                rawBitmap = new RawBitmap(image.Image.Descriptor.Width, image.Image.Descriptor.Height, stride, BitmapFormats.g);
             }
             else if (channels == ObjoPixelChannels.Rgb) {
-                rawBitmap = new RawBitmap((long)image.Image.Descriptor.Width, (long)image.Image.Descriptor.Height, (long)stride, BitmapFormats.RGB);
+                rawBitmap = new RawBitmap(image.Image.Descriptor.Width, image.Image.Descriptor.Height, stride, BitmapFormats.RGB);
             }
             else {
-                rawBitmap = new RawBitmap((long)image.Image.Descriptor.Width, (long)image.Image.Descriptor.Height, (long)stride, BitmapFormats.RGBA);
+                rawBitmap = new RawBitmap(image.Image.Descriptor.Width, image.Image.Descriptor.Height, stride, BitmapFormats.RGBA);
             }
 
             byte[] pixels = image.Image.Snapshot();
@@ -132,7 +132,7 @@ namespace Valsatia {
                 string profileName = IccProfileParser.GetProfileName(iccprofile);
 
                 // adding iccprofile
-                var iccDataPinned = GCHandle.Alloc(iccprofile!, GCHandleType.Pinned);
+                var iccDataPinned = GCHandle.Alloc(iccprofile, GCHandleType.Pinned);
                 // Pinning keeps the managed profile array from moving while the native call reads
                 // it through the raw pointer. The finally block always releases the pin.
                 try {
