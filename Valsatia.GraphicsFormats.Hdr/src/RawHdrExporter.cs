@@ -39,14 +39,14 @@ public class RawHdrExporter : IDisposable
     {
         // The module handshake ties the native exporter to the RawBitmap module, whose pointers it
         // reads when saving.
-        var i = RawHdr_CreateExporter(RawBitmap.GetModuleHandshake());
+        var handle = RawHdr_CreateExporter(RawBitmap.GetModuleHandshake());
         
         // A zero handle means native creation failed. The object is never left half-built with a
         // zero instance.
-        if (i == IntPtr.Zero) {
+        if (handle == IntPtr.Zero) {
             throw new Exception("Failed to create RawHdrExporter");
         } else {
-            instance = i;
+            instance = handle;
         }
     }
     
@@ -122,17 +122,17 @@ public class RawHdrExporter : IDisposable
         // The native call fills in size with the byte count of the returned buffer.
         var size = 0;
         var error = 0;
-        var o = HDRExporter_SaveToBytes(instance, image.DataPtr, ref size, ref error);
+        var buffer = HDRExporter_SaveToBytes(instance, image.DataPtr, ref size, ref error);
         // A zero pointer signals failure, and only then is the error code read.
-        if (o == IntPtr.Zero)
+        if (buffer == IntPtr.Zero)
         {
             throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawHdr_GetErrorDescription(error)));
         }
         // The bytes are copied out first, then the native buffer is freed. Reversing these steps
         // would copy from freed memory.
         var result = new byte[size];
-        Marshal.Copy(o, result, 0, size);
-        RawBitmapUtilities.RawBitmap_FreeBuffer(o);
+        Marshal.Copy(buffer, result, 0, size);
+        RawBitmapUtilities.RawBitmap_FreeBuffer(buffer);
         
         return result;
     }

@@ -72,13 +72,13 @@ public class RawHdrImporter : IDisposable
     /// </summary>
     public RawHdrImporter()
     {
-        var i = RawHdr_CreateImporter(RawBitmap.GetModuleHandshake());
+        var handle = RawHdr_CreateImporter(RawBitmap.GetModuleHandshake());
         
         // A zero handle means native creation failed, so no instance exists with a zero handle.
-        if (i == IntPtr.Zero) {
+        if (handle == IntPtr.Zero) {
             throw new Exception("Failed to create RawHdrImporter");
         } else {
-            instance = i;
+            instance = handle;
         }
     }
     

@@ -50,13 +50,13 @@ public class RawJpegExporter : IDisposable
     {
         // The native exporter is tied to the bitmap module by its handshake value, so both come
         // from the same loaded library.
-        nint session = RawJpeg_CreateExporter(RawBitmap.GetModuleHandshake());
+        nint handle = RawJpeg_CreateExporter(RawBitmap.GetModuleHandshake());
         // A zero pointer means the native side could not create the exporter, and every property
         // and save call needs a live instance.
-        if (session == IntPtr.Zero)
+        if (handle == IntPtr.Zero)
             throw new Exception("Failed to create RawJpegExporter");
 
-        instance = session;
+        instance = handle;
     }
 
     /// <summary>

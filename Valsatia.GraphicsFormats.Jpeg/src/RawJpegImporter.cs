@@ -36,11 +36,11 @@ public class RawJpegImporter : IDisposable
     public RawJpegImporter()
     {
         // The importer is created with the same module handshake as the exporter and bitmaps.
-        nint session = RawJpeg_CreateImporter(RawBitmap.GetModuleHandshake());
-        if (session == IntPtr.Zero)
+        nint handle = RawJpeg_CreateImporter(RawBitmap.GetModuleHandshake());
+        if (handle == IntPtr.Zero)
             throw new Exception("Failed to create RawJpegImporter");
 
-        instance = session;
+        instance = handle;
     }
 
     /// <summary>

@@ -369,11 +369,11 @@ namespace Valsatia.GraphicsFormats
             // result so that the native description is preferred over the generic message.
             RawBitmapUtilities.StringToUtf8IntPtr(filePath, (filePathPtr) =>
             {
-                int error2 = 0;
-                result = RawIco_OpenFromFile(instancePtr, filePathPtr, directoryIndex, ref error2);
-                if (error2 != 0)
+                int error = 0;
+                result = RawIco_OpenFromFile(instancePtr, filePathPtr, directoryIndex, ref error);
+                if (error != 0)
                 {
-                    throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawPng_GetErrorDescription(error2)));
+                    throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawPng_GetErrorDescription(error)));
                 }
                 if (result == IntPtr.Zero)
                 {
@@ -405,11 +405,11 @@ namespace Valsatia.GraphicsFormats
             // Same as the indexed overload, except that the entry is chosen by the native side.
             RawBitmapUtilities.StringToUtf8IntPtr(filePath, (filePathPtr) =>
             {
-                int error2 = 0;
-                result = RawIco_OpenFromFile2(instancePtr, filePathPtr, ref error2);
-                if (error2 != 0)
+                int error = 0;
+                result = RawIco_OpenFromFile2(instancePtr, filePathPtr, ref error);
+                if (error != 0)
                 {
-                    throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawPng_GetErrorDescription(error2)));
+                    throw new Exception(RawBitmapUtilities.IntPtrToStringUTF8(RawPng_GetErrorDescription(error)));
                 }
                 if (result == IntPtr.Zero)
                 {

@@ -5,9 +5,9 @@ namespace Valsatia;
 [ObjoExport]
 public class GraphicsFormatInformation
 {
-	private string uTIDescription;
-	private string uTIConformsTo;
-	private string uTI;
+	private string utiDescription;
+	private string utiConformsTo;
+	private string uti;
 	private string[] internetMediaType;
 	private string[] fileExtensions;
 
@@ -17,26 +17,26 @@ public class GraphicsFormatInformation
 	/// </summary>
 	public GraphicsFormatInformation(string utiDescription, string utiConformsTo, string uti, string[] internetMediaType, string[] fileExtensions)
 	{
-		this.uTIDescription = utiDescription;
-		this.uTIConformsTo = utiConformsTo;
-		this.uTI = uti;
+		this.utiDescription = utiDescription;
+		this.utiConformsTo = utiConformsTo;
+		this.uti = uti;
 		this.internetMediaType = internetMediaType;
 		this.fileExtensions = fileExtensions;
 	}
 
 	public string UTIDescription
 	{
-		get { return uTIDescription; }
+		get { return utiDescription; }
 	}
 
 	public string UTIConformsTo
 	{
-		get { return uTIConformsTo; }
+		get { return utiConformsTo; }
 	}
 
 	public string UTI
 	{
-		get { return uTI; }
+		get { return uti; }
 	}
 
 	/// <summary>

@@ -9,7 +9,7 @@ namespace Valsatia {
         internal static extern void RawBitmap_SetICCColorProfile(IntPtr instance, IntPtr profileName, IntPtr iccData, int iccDataLength);
 
         [DllImport("libRawBitmap", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern void RawBitmap_FreeBuffer(IntPtr instance);
+        internal static extern void RawBitmap_FreeBuffer(IntPtr buffer);
 
         [DllImport("libRawBitmap", CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr RawBitmap_GetPremultipliedBytes(IntPtr instance, ref byte needsDispose);
