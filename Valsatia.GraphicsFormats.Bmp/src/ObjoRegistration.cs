@@ -26,16 +26,14 @@ public static class ObjoRegistration
     // order given by the signature string.
     registrar.RegisterMethod("Valsatia.GraphicsFormats.RawBmpExporter", "SaveToFile", "SaveToFile(Valsatia.RawBitmap,String)", static (invocation) =>
     {
-      var instance = (global::Valsatia.GraphicsFormats.RawBmpExporter)invocation.GetInstance(0);
-      instance.SaveToFile((global::Valsatia.RawBitmap)invocation.GetInstance(1), invocation.GetString(2));
+      ((global::Valsatia.GraphicsFormats.RawBmpExporter)invocation.GetInstance(0)).SaveToFile((global::Valsatia.RawBitmap)invocation.GetInstance(1), invocation.GetString(2));
       // The method returns nothing, so an explicit empty result is set for the host.
       invocation.SetNothingResult();
     });
     registrar.RegisterMethod("Valsatia.GraphicsFormats.RawBmpExporter", "SaveToMemoryBlock", "SaveToMemoryBlock(Valsatia.RawBitmap)", static (invocation) =>
     {
-      var instance = (global::Valsatia.GraphicsFormats.RawBmpExporter)invocation.GetInstance(0);
       // The byte array returned by the exporter is handed back to the script as a buffer result.
-      invocation.SetBufferResult(instance.SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
+      invocation.SetBufferResult(((global::Valsatia.GraphicsFormats.RawBmpExporter)invocation.GetInstance(0)).SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
     });
     // The true flag registers the getter as shared, so no instance is read from the invocation.
     registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawBmpExporter", "Information", "Information", true, static (invocation) =>
@@ -53,14 +51,12 @@ public static class ObjoRegistration
     });
     registrar.RegisterMethod("Valsatia.GraphicsFormats.RawBmpImporter", "OpenFromFile", "OpenFromFile(String)", static (invocation) =>
     {
-      var instance = (global::Valsatia.GraphicsFormats.RawBmpImporter)invocation.GetInstance(0);
-      invocation.SetInstanceResult(instance.OpenFromFile(invocation.GetString(1)));
+      invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawBmpImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1)));
     });
     registrar.RegisterMethod("Valsatia.GraphicsFormats.RawBmpImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", static (invocation) =>
     {
-      var instance = (global::Valsatia.GraphicsFormats.RawBmpImporter)invocation.GetInstance(0);
       // The script's buffer arrives as the byte array the importer expects.
-      invocation.SetInstanceResult(instance.OpenFromMemoryBlock(invocation.GetBuffer(1)));
+      invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawBmpImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1)));
     });
     registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawBmpImporter", "Information", "Information", true, static (invocation) =>
     {

@@ -35,8 +35,7 @@ public static class ObjoRegistration
         // The managed byte array is handed back as a host buffer, the host's MemoryBlock.
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawHdrExporter", "SaveToMemoryBlock", "SaveToMemoryBlock(Valsatia.RawBitmap)", delegate(global::Objo.Runtime.Abstractions.IPluginInvocation invocation)
         {
-            var self = (RawHdrExporter)invocation.GetInstance(0);
-            invocation.SetBufferResult(self.SaveToMemoryBlock((RawBitmap)invocation.GetInstance(1)));
+            invocation.SetBufferResult(((RawHdrExporter)invocation.GetInstance(0)).SaveToMemoryBlock((RawBitmap)invocation.GetInstance(1)));
         });
         // This is a static getter, so no instance is read from the invocation. A new information
         // object is built on every call.
@@ -77,26 +76,22 @@ public static class ObjoRegistration
         // The one-argument form leaves the pixel layout to the importer's DefaultImportFormat.
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawHdrImporter", "OpenFromFile", "OpenFromFile(String)", delegate(global::Objo.Runtime.Abstractions.IPluginInvocation invocation)
         {
-            var self = (RawHdrImporter)invocation.GetInstance(0);
-            invocation.SetInstanceResult(self.OpenFromFile(invocation.GetString(1)));
+            invocation.SetInstanceResult(((RawHdrImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1)));
         });
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawHdrImporter", "OpenFromFile", "OpenFromFile(String,Valsatia.GraphicsFormats.HdrImportFormats)", delegate(global::Objo.Runtime.Abstractions.IPluginInvocation invocation)
         {
-            var self = (RawHdrImporter)invocation.GetInstance(0);
             // The integer is cast to the enum without a range check. A value outside 0 to 2
             // reaches the native call unchanged.
-            invocation.SetInstanceResult(self.OpenFromFile(invocation.GetString(1), (HdrImportFormats)invocation.GetInteger(2)));
+            invocation.SetInstanceResult(((RawHdrImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1), (HdrImportFormats)invocation.GetInteger(2)));
         });
         // The host MemoryBlock arrives as a managed byte array through GetBuffer.
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawHdrImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", delegate(global::Objo.Runtime.Abstractions.IPluginInvocation invocation)
         {
-            var self = (RawHdrImporter)invocation.GetInstance(0);
-            invocation.SetInstanceResult(self.OpenFromMemoryBlock(invocation.GetBuffer(1)));
+            invocation.SetInstanceResult(((RawHdrImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1)));
         });
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawHdrImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock,Valsatia.GraphicsFormats.HdrImportFormats)", delegate(global::Objo.Runtime.Abstractions.IPluginInvocation invocation)
         {
-            var self = (RawHdrImporter)invocation.GetInstance(0);
-            invocation.SetInstanceResult(self.OpenFromMemoryBlock(invocation.GetBuffer(1), (HdrImportFormats)invocation.GetInteger(2)));
+            invocation.SetInstanceResult(((RawHdrImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1), (HdrImportFormats)invocation.GetInteger(2)));
         });
         registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawHdrImporter", "Information", "Information", isStatic: true, delegate(global::Objo.Runtime.Abstractions.IPluginInvocation invocation)
         {

@@ -40,8 +40,7 @@ public static class ObjoRegistration
         {
             // The returned byte array is handed to the host as a buffer result, which the script
             // sees as a MemoryBlock.
-            var self = (global::Valsatia.GraphicsFormats.RawJpegExporter)invocation.GetInstance(0);
-            invocation.SetBufferResult(self.SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
+            invocation.SetBufferResult(((global::Valsatia.GraphicsFormats.RawJpegExporter)invocation.GetInstance(0)).SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
         });
         // The true flag marks Information as a shared property, so no instance is read from slot 0
         // here.
@@ -108,15 +107,13 @@ public static class ObjoRegistration
         });
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawJpegImporter", "OpenFromFile", "OpenFromFile(String)", static (global::Objo.Runtime.Abstractions.IPluginInvocation invocation) =>
         {
-            var self = (global::Valsatia.GraphicsFormats.RawJpegImporter)invocation.GetInstance(0);
-            invocation.SetInstanceResult(self.OpenFromFile(invocation.GetString(1)));
+            invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawJpegImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1)));
         });
         registrar.RegisterMethod("Valsatia.GraphicsFormats.RawJpegImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", static (global::Objo.Runtime.Abstractions.IPluginInvocation invocation) =>
         {
-            var self = (global::Valsatia.GraphicsFormats.RawJpegImporter)invocation.GetInstance(0);
             // The script's MemoryBlock arrives as a byte array through GetBuffer and goes straight
             // to the decoder.
-            invocation.SetInstanceResult(self.OpenFromMemoryBlock(invocation.GetBuffer(1)));
+            invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawJpegImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1)));
         });
         // This is shared like the exporter's Information and returns an equal format description.
         registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawJpegImporter", "Information", "Information", true, static (global::Objo.Runtime.Abstractions.IPluginInvocation invocation) =>

@@ -52,18 +52,12 @@ public static class ObjoRegistration
 		// queued earlier with AddBitmap.
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoExporter", "SaveBitmapsToMemoryBlock", "SaveBitmapsToMemoryBlock", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawIcoExporter p = (RawIcoExporter)invocation.GetInstance(0);
 			// The returned buffer is passed straight to the host as the method result.
-			invocation.SetBufferResult(p.SaveBitmapsToMemoryBlock());
-			}
+			invocation.SetBufferResult(((RawIcoExporter)invocation.GetInstance(0)).SaveBitmapsToMemoryBlock());
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoExporter", "SaveToMemoryBlock", "SaveToMemoryBlock(Valsatia.RawBitmap)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawIcoExporter p = (RawIcoExporter)invocation.GetInstance(0);
-			invocation.SetBufferResult(p.SaveToMemoryBlock((RawBitmap)invocation.GetInstance(1)));
-			}
+			invocation.SetBufferResult(((RawIcoExporter)invocation.GetInstance(0)).SaveToMemoryBlock((RawBitmap)invocation.GetInstance(1)));
 		});
 		// The true flag marks a shared property. The delegate reads no instance and returns the
 		// static Information value, so argument 0 is never consulted.
@@ -96,41 +90,29 @@ public static class ObjoRegistration
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromFile", "OpenFromFile(String,Integer)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
 			// The host integer goes through a checked cast, so a directory index outside the Int32
 			// range throws OverflowException instead of silently wrapping to some other index.
-			invocation.SetInstanceResult(p.OpenFromFile(invocation.GetString(1), checked((int)invocation.GetInteger(2))));
-			}
+			invocation.SetInstanceResult(((RawIcoImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1), checked((int)invocation.GetInteger(2))));
 		});
 		// This is the single-argument overload, so no directory index is passed and the importer's
 		// own default selection applies. Its signature string must differ from the two-argument
 		// registration above.
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromFile", "OpenFromFile(String)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
-			invocation.SetInstanceResult(p.OpenFromFile(invocation.GetString(1)));
-			}
+			invocation.SetInstanceResult(((RawIcoImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1)));
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
-			invocation.SetInstanceResult(p.OpenFromMemoryBlock(invocation.GetBuffer(1)));
-			}
+			invocation.SetInstanceResult(((RawIcoImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1)));
 		});
 		// This overload shares its host name with the one above. Only the signature string
 		// "OpenFromMemoryBlock(MemoryBlock,Integer)" tells them apart, so each signature must stay
 		// unique per type.
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawIcoImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock,Integer)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawIcoImporter p = (RawIcoImporter)invocation.GetInstance(0);
 			// This index is narrowed with the same checked cast as in OpenFromFile, so an
 			// out-of-range value fails here rather than inside the importer.
-			invocation.SetInstanceResult(p.OpenFromMemoryBlock(invocation.GetBuffer(1), checked((int)invocation.GetInteger(2))));
-			}
+			invocation.SetInstanceResult(((RawIcoImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1), checked((int)invocation.GetInteger(2))));
 		});
 		registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawIcoImporter", "Information", "Information", true, delegate (IPluginInvocation invocation)
 		{
@@ -173,10 +155,7 @@ public static class ObjoRegistration
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngExporter", "SaveToMemoryBlock", "SaveToMemoryBlock(Valsatia.RawBitmap)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawPngExporter p = (RawPngExporter)invocation.GetInstance(0);
-			invocation.SetBufferResult(p.SaveToMemoryBlock((RawBitmap)invocation.GetInstance(1)));
-			}
+			invocation.SetBufferResult(((RawPngExporter)invocation.GetInstance(0)).SaveToMemoryBlock((RawBitmap)invocation.GetInstance(1)));
 		});
 		registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawPngExporter", "Information", "Information", true, delegate (IPluginInvocation invocation)
 		{
@@ -296,26 +275,17 @@ public static class ObjoRegistration
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngImporter", "OpenFromFile", "OpenFromFile(String)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawPngImporter p = (RawPngImporter)invocation.GetInstance(0);
-			invocation.SetInstanceResult(p.OpenFromFile(invocation.GetString(1)));
-			}
+			invocation.SetInstanceResult(((RawPngImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1)));
 		});
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawPngImporter p = (RawPngImporter)invocation.GetInstance(0);
-			invocation.SetInstanceResult(p.OpenFromMemoryBlock(invocation.GetBuffer(1)));
-			}
+			invocation.SetInstanceResult(((RawPngImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1)));
 		});
 		// ReadHeader takes only a path and returns an object to the host. No memory-buffer variant
 		// is registered for it.
 		registrar.RegisterMethod("Valsatia.GraphicsFormats.RawPngImporter", "ReadHeader", "ReadHeader(String)", delegate (IPluginInvocation invocation)
 		{
-			{
-			RawPngImporter p = (RawPngImporter)invocation.GetInstance(0);
-			invocation.SetInstanceResult(p.ReadHeader(invocation.GetString(1)));
-			}
+			invocation.SetInstanceResult(((RawPngImporter)invocation.GetInstance(0)).ReadHeader(invocation.GetString(1)));
 		});
 		registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawPngImporter", "Information", "Information", true, delegate (IPluginInvocation invocation)
 		{

@@ -31,9 +31,8 @@ namespace Valsatia.GraphicsFormats
       });
       registrar.RegisterMethod("Valsatia.GraphicsFormats.RawWebPExporter", "SaveToMemoryBlock", "SaveToMemoryBlock(Valsatia.RawBitmap)", static invocation =>
       {
-        var instance = (global::Valsatia.GraphicsFormats.RawWebPExporter)invocation.GetInstance(0);
         // The encoded byte array is returned to the script as a buffer.
-        invocation.SetBufferResult(instance.SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
+        invocation.SetBufferResult(((global::Valsatia.GraphicsFormats.RawWebPExporter)invocation.GetInstance(0)).SaveToMemoryBlock((global::Valsatia.RawBitmap)invocation.GetInstance(1)));
       });
       // The true flag marks Information as static, so its handler reads no instance argument.
       registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawWebPExporter", "Information", "Information", true, static invocation =>
@@ -71,27 +70,23 @@ namespace Valsatia.GraphicsFormats
       });
       registrar.RegisterMethod("Valsatia.GraphicsFormats.RawWebPImporter", "OpenFromFile", "OpenFromFile(String)", static invocation =>
       {
-        var instance = (global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0);
-        invocation.SetInstanceResult(instance.OpenFromFile(invocation.GetString(1)));
+        invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0)).OpenFromFile(invocation.GetString(1)));
       });
       // ReadHeader is registered twice under one name; the signature string alone tells the String
       // and MemoryBlock overloads apart.
       registrar.RegisterMethod("Valsatia.GraphicsFormats.RawWebPImporter", "ReadHeader", "ReadHeader(String)", static invocation =>
       {
-        var instance = (global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0);
-        invocation.SetInstanceResult(instance.ReadHeader(invocation.GetString(1)));
+        invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0)).ReadHeader(invocation.GetString(1)));
       });
       registrar.RegisterMethod("Valsatia.GraphicsFormats.RawWebPImporter", "OpenFromMemoryBlock", "OpenFromMemoryBlock(MemoryBlock)", static invocation =>
       {
-        var instance = (global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0);
         // A script MemoryBlock arrives as a byte array, matching the managed overload that takes
         // byte[].
-        invocation.SetInstanceResult(instance.OpenFromMemoryBlock(invocation.GetBuffer(1)));
+        invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0)).OpenFromMemoryBlock(invocation.GetBuffer(1)));
       });
       registrar.RegisterMethod("Valsatia.GraphicsFormats.RawWebPImporter", "ReadHeader", "ReadHeader(MemoryBlock)", static invocation =>
       {
-        var instance = (global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0);
-        invocation.SetInstanceResult(instance.ReadHeader(invocation.GetBuffer(1)));
+        invocation.SetInstanceResult(((global::Valsatia.GraphicsFormats.RawWebPImporter)invocation.GetInstance(0)).ReadHeader(invocation.GetBuffer(1)));
       });
       registrar.RegisterPropertyGetter("Valsatia.GraphicsFormats.RawWebPImporter", "Information", "Information", true, static invocation =>
       {

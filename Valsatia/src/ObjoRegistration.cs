@@ -149,10 +149,9 @@ namespace Valsatia
             // at index 1.
             registrar.RegisterMethod("Valsatia.RawBitmap", "Convert", "Convert(Valsatia.BitmapFormats)", invocation =>
             {
-                var _this = (RawBitmap)invocation.GetInstance(0)!;
                 // The integer is cast without a range check, so a value outside the enum reaches
                 // Convert as an undefined BitmapFormats value.
-                invocation.SetInstanceResult(_this.Convert((BitmapFormats)invocation.GetInteger(1)));
+                invocation.SetInstanceResult(((RawBitmap)invocation.GetInstance(0)!).Convert((BitmapFormats)invocation.GetInteger(1)));
             });
             // Index 1 is a second bitmap instance that is drawn onto the receiver at the position
             // given by indexes 2 and 3.
@@ -170,15 +169,13 @@ namespace Valsatia
             });
             registrar.RegisterMethod("Valsatia.RawBitmap", "Crop", "Crop(Integer,Integer,Integer,Integer)", invocation =>
             {
-                var _this = (RawBitmap)invocation.GetInstance(0)!;
                 // Crop returns a new instance, so it is handed back as an instance result rather
                 // than changing the receiver.
-                invocation.SetInstanceResult(_this.Crop(invocation.GetInteger(1), invocation.GetInteger(2), invocation.GetInteger(3), invocation.GetInteger(4)));
+                invocation.SetInstanceResult(((RawBitmap)invocation.GetInstance(0)!).Crop(invocation.GetInteger(1), invocation.GetInteger(2), invocation.GetInteger(3), invocation.GetInteger(4)));
             });
             registrar.RegisterMethod("Valsatia.RawBitmap", "Clone", "Clone(Boolean)", invocation =>
             {
-                var _this = (RawBitmap)invocation.GetInstance(0)!;
-                invocation.SetInstanceResult(_this.Clone(invocation.GetBoolean(1)));
+                invocation.SetInstanceResult(((RawBitmap)invocation.GetInstance(0)!).Clone(invocation.GetBoolean(1)));
             });
             // Colour arguments are read with GetColour, which matches the "Colour" entry in the
             // signature.
@@ -229,8 +226,7 @@ namespace Valsatia
             // This is the two-argument reading form of Pixel, and it returns a colour.
             registrar.RegisterMethod("Valsatia.RawBitmap", "Pixel", "Pixel(Integer,Integer)", invocation =>
             {
-                var _this = (RawBitmap)invocation.GetInstance(0)!;
-                invocation.SetColourResult(_this.Pixel(invocation.GetInteger(1), invocation.GetInteger(2)));
+                invocation.SetColourResult(((RawBitmap)invocation.GetInstance(0)!).Pixel(invocation.GetInteger(1), invocation.GetInteger(2)));
             });
             // PixelAlpha follows the same pattern as Pixel: three arguments write a value and
             // return nothing, while two arguments read one.
@@ -241,8 +237,7 @@ namespace Valsatia
             });
             registrar.RegisterMethod("Valsatia.RawBitmap", "PixelAlpha", "PixelAlpha(Integer,Integer)", invocation =>
             {
-                var _this = (RawBitmap)invocation.GetInstance(0)!;
-                invocation.SetIntegerResult(_this.PixelAlpha(invocation.GetInteger(1), invocation.GetInteger(2)));
+                invocation.SetIntegerResult(((RawBitmap)invocation.GetInstance(0)!).PixelAlpha(invocation.GetInteger(1), invocation.GetInteger(2)));
             });
             registrar.RegisterPropertyGetter("Valsatia.RawBitmap", "Width", "Width", false, invocation =>
             {
